@@ -1,0 +1,10 @@
+namespace PrileRen
+{
+    public enum Module
+    {
+        Client,
+        Server,
+        WMS,
+        MT
+    }
+}
