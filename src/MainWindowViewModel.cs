@@ -27,7 +27,6 @@ using ERP.Database;
 using ERP.Database.Authentication;
 using ERP.Domain;
 using ERP.Domain.Components;
-using ERP.Domain.Components.Exporter;
 using ERP.Domain.DynaSync;
 using ERP.Domain.Helpers;
 using ERP.Domain.Utilities.SystemIOExtensions;

@@ -58,7 +58,7 @@ namespace PrileRen
             // Checked in front of the download: without a license there is
             // nothing to enrol the update manager with.
             string productKey = null;
-            if (!ProductActivator.HasActiveLicense(ref productKey))
+            if (!ProductActivator.HasActiveLicense(out productKey))
             {
                 throw new InvalidOperationException(
                     "no active license yet: nothing to enrol the update manager with");

@@ -1,0 +1,9 @@
+namespace ERP.Domain.Components
+{
+    public enum AssetType
+    {
+        Reports,
+        Templates,
+        WmsUtilities
+    }
+}

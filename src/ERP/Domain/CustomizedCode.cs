@@ -1,0 +1,7 @@
+namespace ERP.Domain
+{
+    public static class CustomizedCode
+    {
+        public static string CompanyCode => ProductActivator.GetActiveLicenseData<string>("Customer.CompanyCode");
+    }
+}

@@ -1,0 +1,8 @@
+namespace ERP.Domain
+{
+    public enum ProductActivationStatus
+    {
+        Activated,
+        Failed
+    }
+}

@@ -1,0 +1,10 @@
+namespace PrileRen
+{
+    public partial class Splash
+    {
+        public Splash()
+        {
+            InitializeComponent();
+        }
+    }
+}
