@@ -1,0 +1,4 @@
+using Xunit;
+
+// The tests share the program's folders and static state.
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
