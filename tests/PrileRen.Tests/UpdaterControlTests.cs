@@ -11,7 +11,9 @@ namespace PrileRen.Tests
 
         public void Dispose()
         {
-            Directory.Delete(Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData), "Jalvovik", ApplicationName), true);
+            var folder = new DirectoryInfo(Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData), "Jalvovik", ApplicationName));
+            folder.Delete(true);
+            if (folder.Parent.GetFileSystemInfos().Length == 0) folder.Parent.Delete();
         }
 
         [Fact]
