@@ -20,16 +20,7 @@ namespace ERP.Domain
 
         public static bool HasActiveLicense() => HasActiveLicense(out _);
 
-        public static bool HasActiveLicense(out string productCode)
-        {
-            productCode = null;
-            if (!File.Exists(LicenseFilePath) || !File.Exists(_productCodeFilePath)) return false;
-            var licensedCode = (string)JObject.Parse(File.ReadAllText(LicenseFilePath))["ProductCode"];
-            var code = (string)JObject.Parse(File.ReadAllText(_productCodeFilePath))["ProductCode"];
-            if (string.IsNullOrEmpty(code) || code != licensedCode) return false;
-            productCode = code;
-            return true;
-        }
+        public static bool HasActiveLicense(out string productCode) => _readActiveLicense(out productCode) != null;
 
         public static ProductActivationStatus ActivateLicense(string productCode)
         {
@@ -59,9 +50,23 @@ namespace ERP.Domain
 
         public static T GetActiveLicenseData<T>(string key)
         {
-            if (!HasActiveLicense()) throw new InvalidOperationException("no active license");
-            var value = JObject.Parse(File.ReadAllText(LicenseFilePath))[key];
+            var license = _readActiveLicense(out _) ?? throw new InvalidOperationException("no active license");
+            var value = license[key];
             return value == null ? default : value.ToObject<T>();
+        }
+
+        /// <summary>
+        /// The licence when both files exist and name the same product code, else null.
+        /// </summary>
+        private static JObject _readActiveLicense(out string productCode)
+        {
+            productCode = null;
+            if (!File.Exists(LicenseFilePath) || !File.Exists(_productCodeFilePath)) return null;
+            var license = JObject.Parse(File.ReadAllText(LicenseFilePath));
+            var code = (string)JObject.Parse(File.ReadAllText(_productCodeFilePath))["ProductCode"];
+            if (string.IsNullOrEmpty(code) || code != (string)license["ProductCode"]) return null;
+            productCode = code;
+            return license;
         }
     }
 }
