@@ -17,27 +17,30 @@ namespace PrileRen.Tests
 
         public void Dispose()
         {
-            foreach (var file in new[] { "connectionStrings.config", "appSettings.config", "fragments.config" })
+            foreach (var file in new[] { "connectionStrings.config", "appSettings.config" })
                 File.Delete(Path.Combine(_folder, file));
         }
 
         [Fact]
-        public void EnsureAllExist_WithFragmentsMissing_WritesEmptySectionsThenFindsThem()
+        public void EnsureAllExist_WithFragmentsMissing_WritesEmptySectionsAndTheProgramKeepsItsDomain()
         {
             Assert.False(ConfigFragments.EnsureAllExist());
 
-            // A configuration shaped like the program's reads the two fragments.
-            var configPath = Path.Combine(_folder, "fragments.config");
-            File.WriteAllText(configPath,
-                "<configuration><connectionStrings configSource=\"connectionStrings.config\" />" +
-                "<appSettings configSource=\"appSettings.config\" /></configuration>");
-            var configuration = ConfigurationManager.OpenMappedExeConfiguration(
-                new ExeConfigurationFileMap { ExeConfigFilename = configPath }, ConfigurationUserLevel.None);
-            Assert.Equal("appSettings.config", configuration.AppSettings.SectionInformation.ConfigSource);
-            Assert.Empty(configuration.AppSettings.Settings);
-            Assert.Equal("connectionStrings.config", configuration.ConnectionStrings.SectionInformation.ConfigSource);
+            var settings = _openProgramConfiguration().AppSettings.Settings;
+            Assert.Equal("https://api.vendor.example", settings["ApplicationUpdates.Domain"]?.Value);
+
+            File.WriteAllText(Path.Combine(_folder, "appSettings.config"),
+                "<appSettings><add key=\"ApplicationUpdates.Ring\" value=\"beta\" /></appSettings>");
+            settings = _openProgramConfiguration().AppSettings.Settings;
+            Assert.Equal("https://api.vendor.example", settings["ApplicationUpdates.Domain"]?.Value);
+            Assert.Equal("beta", settings["ApplicationUpdates.Ring"]?.Value);
 
             Assert.True(ConfigFragments.EnsureAllExist());
         }
+
+        private static Configuration _openProgramConfiguration() =>
+            ConfigurationManager.OpenMappedExeConfiguration(
+                new ExeConfigurationFileMap { ExeConfigFilename = Path.Combine(_folder, "PrileRen.exe.config") },
+                ConfigurationUserLevel.None);
     }
 }
