@@ -238,12 +238,12 @@ namespace PrileRen
 		private void _onUnhandledException(object sender, UnhandledExceptionEventArgs e)
 		{
 			// Restart arguments are the data directory, the current version and the update
-			// location, each followed by a space, plus revive flags taken from settings. A null
-			// version or location adds an empty entry.
+			// location, each quoted and followed by a space, plus revive flags taken from settings.
+			// A null version or location adds an empty entry.
 			var args = string.Empty;
-			args += $"{ApplicationUpdatesManager.DataDirectory} ";
-			args += $"{ApplicationUpdatesManager.CurrentVersion?.ToString()} ";
-			args += $"{ApplicationUpdatesManager.UpdateLocation?.ToString()} ";
+			args += $"\"{ApplicationUpdatesManager.DataDirectory}\" ";
+			args += $"\"{ApplicationUpdatesManager.CurrentVersion?.ToString()}\" ";
+			args += $"\"{ApplicationUpdatesManager.UpdateLocation?.ToString()}\" ";
 			// Revive flags, the notice email and the restart all need a selected connection
 			// string, because settings and mail depend on it; without one no restart happens.
 			if(DatabaseContextManager.ConnectionStringsManager.SelectedConnectionString != null)
@@ -277,9 +277,9 @@ namespace PrileRen
 		private void _onDispatcherUnhandledException(object sender, System.Windows.Threading.DispatcherUnhandledExceptionEventArgs e)
 		{
 			var args = string.Empty;
-			args += $"{ApplicationUpdatesManager.DataDirectory} ";
-			args += $"{ApplicationUpdatesManager.CurrentVersion?.ToString()} ";
-			args += $"{ApplicationUpdatesManager.UpdateLocation?.ToString()} ";
+			args += $"\"{ApplicationUpdatesManager.DataDirectory}\" ";
+			args += $"\"{ApplicationUpdatesManager.CurrentVersion?.ToString()}\" ";
+			args += $"\"{ApplicationUpdatesManager.UpdateLocation?.ToString()}\" ";
 			if(DatabaseContextManager.ConnectionStringsManager.SelectedConnectionString != null)
 			{
 				if(AppSettings.GetValue<bool>("PrileRen.ReviveDynaSync"))

@@ -681,9 +681,9 @@ namespace PrileRen
         {
             var directory = _setupPath(Module.Client);
             var newVersion = new DirectoryInfo(Directory.GetDirectories(Path.Combine(directory, "Application Files")).OrderByDescending(directory => new Version(string.Join(".", Path.GetFileName(directory).Split('_').Skip(1)))).First()).Name;
-            var cmdPart1 = $@"-Update {directory}\JalvovikClient.application -ProviderURL '{directory}\JalvovikClient.application'";
-            var cmdPart2 = $@"-Update {directory}\JalvovikClient.application -AppManifest '{directory}\Application Files\{newVersion}\JalvovikClient.exe.manifest'";
-            var cmdPart3 = $@"-sign {directory}\JalvovikClient.application -CertFile '{directory}\JalvovikPFX.pfx'";
+            var cmdPart1 = $@"-Update ""{directory}\JalvovikClient.application"" -ProviderURL ""{directory}\JalvovikClient.application""";
+            var cmdPart2 = $@"-Update ""{directory}\JalvovikClient.application"" -AppManifest ""{directory}\Application Files\{newVersion}\JalvovikClient.exe.manifest""";
+            var cmdPart3 = $@"-sign ""{directory}\JalvovikClient.application"" -CertFile ""{directory}\JalvovikPFX.pfx""";
             _runMage(cmdPart1);
             _runMage(cmdPart2);
             _runMage(cmdPart3);
@@ -692,9 +692,9 @@ namespace PrileRen
         {
             var directory = _setupPath(Module.WMS);
             var newVersion = new DirectoryInfo(Directory.GetDirectories(Path.Combine(directory, "Application Files")).OrderByDescending(directory => new Version(string.Join(".", Path.GetFileName(directory).Split('_').Skip(1)))).First()).Name;
-            var cmdPart1 = $@"-Update {directory}\Jalvovik.WMS.application -ProviderURL '{directory}\Jalvovik.WMS.application'";
-            var cmdPart2 = $@"-Update {directory}\Jalvovik.WMS.application -AppManifest '{directory}\Application Files\{newVersion}\Jalvovik.WMS.exe.manifest'";
-            var cmdPart3 = $@"-sign {directory}\Jalvovik.WMS.application -CertFile '{directory}\JalvovikPFX.pfx'";
+            var cmdPart1 = $@"-Update ""{directory}\Jalvovik.WMS.application"" -ProviderURL ""{directory}\Jalvovik.WMS.application""";
+            var cmdPart2 = $@"-Update ""{directory}\Jalvovik.WMS.application"" -AppManifest ""{directory}\Application Files\{newVersion}\Jalvovik.WMS.exe.manifest""";
+            var cmdPart3 = $@"-sign ""{directory}\Jalvovik.WMS.application"" -CertFile ""{directory}\JalvovikPFX.pfx""";
             _runMage(cmdPart1);
             _runMage(cmdPart2);
             _runMage(cmdPart3);
@@ -703,9 +703,9 @@ namespace PrileRen
         {
             var directory = _setupPath(Module.MT);
             var newVersion = new DirectoryInfo(Directory.GetDirectories(Path.Combine(directory, "Application Files")).OrderByDescending(directory => new Version(string.Join(".", Path.GetFileName(directory).Split('_').Skip(1)))).First()).Name;
-            var cmdPart1 = $@"-Update {directory}\Jalvovik.MT.application -ProviderURL '{directory}\Jalvovik.MT.application'";
-            var cmdPart2 = $@"-Update {directory}\Jalvovik.MT.application -AppManifest '{directory}\Application Files\{newVersion}\Jalvovik.MT.exe.manifest'";
-            var cmdPart3 = $@"-sign {directory}\Jalvovik.MT.application -CertFile '{directory}\JalvovikPFX.pfx'";
+            var cmdPart1 = $@"-Update ""{directory}\Jalvovik.MT.application"" -ProviderURL ""{directory}\Jalvovik.MT.application""";
+            var cmdPart2 = $@"-Update ""{directory}\Jalvovik.MT.application"" -AppManifest ""{directory}\Application Files\{newVersion}\Jalvovik.MT.exe.manifest""";
+            var cmdPart3 = $@"-sign ""{directory}\Jalvovik.MT.application"" -CertFile ""{directory}\JalvovikPFX.pfx""";
             _runMage(cmdPart1);
             _runMage(cmdPart2);
             _runMage(cmdPart3);
@@ -727,88 +727,103 @@ namespace PrileRen
                 return;
             }
 
-            var tmpDataDirectory = new DirectoryInfo(Path.Combine(Path.GetTempPath(), $"{CustomizedCode.CompanyCode}_{DateTime.Now.ToFileTime()}"));
-            tmpDataDirectory.Create();
-
-            _updateProgress("Cloning directories..", 0);
-
-            await Task.Run(() =>
-            {
-                if (module == Module.Client)
-                {
-                    var clientReportsPath = DynaAssetsManager.GetClientReportsPath();
-                    var clientTemplatesPath = DynaAssetsManager.GetClientTemplatesPath();
-                    
-                    _cloneDirectory(clientReportsPath, Path.Combine(tmpDataDirectory.FullName, $"{AssetType.Reports}"));
-                    _cloneDirectory(clientTemplatesPath, Path.Combine(tmpDataDirectory.FullName, $"{AssetType.Templates}"));
-                }
-
-                if (module == Module.WMS)
-                {
-                    var wmsUtilitiesPath = DynaAssetsManager.GetWMSUtilitiesPath();
-                    _cloneDirectory(wmsUtilitiesPath, Path.Combine(tmpDataDirectory.FullName, $"{AssetType.WmsUtilities}"));
-                }
-
-                if (module == Module.Server)
-                {
-                    var currentDirectory = AppDomain.CurrentDomain.BaseDirectory;
-                    if (ZlpIOHelper.DirectoryExists(Path.Combine(currentDirectory, $"DRCorr")))
-                    {
-                        _cloneDirectory(Path.Combine(currentDirectory, $"DRCorr"), Path.Combine(tmpDataDirectory.FullName, $"DRCorr"));
-                    }
-                    if (ZlpIOHelper.DirectoryExists(Path.Combine(currentDirectory, $"Import")))
-                    {
-                        _cloneDirectory(Path.Combine(currentDirectory, $"Import"), Path.Combine(tmpDataDirectory.FullName, $"Import"));
-                    }
-                    if (ZlpIOHelper.DirectoryExists(Path.Combine(currentDirectory, $"Export")))
-                    {
-                        _cloneDirectory(Path.Combine(currentDirectory, $"Export"), Path.Combine(tmpDataDirectory.FullName, $"Export"));
-                    }
-                }
-            });
-
-            _updateProgress("zipping all..", 0);
-
-            var tmpUpdatedAssetsPath = ZlpPathHelper.Combine(Path.GetTempPath(), $"UpdatedAssets.zip");
-            if (ZlpIOHelper.FileExists(tmpUpdatedAssetsPath))
-            {
-                ZlpIOHelper.DeleteFile(tmpUpdatedAssetsPath);
-            }
-
-            await Task.Run(() =>
-            {
-                ZipFile.CreateFromDirectory(tmpDataDirectory.FullName, tmpUpdatedAssetsPath);
-            });
-            
-
-            
-            _updateProgress($"trying to send email..", 0);
-            if (ServiceMailHelper.TryGetServiceMailService(out var mailSender))
-            {
-                var email = new Email();
-                email.Recipients.Add($"support@vendor.example");
-                email.Subject = $"{CustomizedCode.CompanyCode}: Aggiornati Assets {module}";
-                email.Body = $"Ciao collega umano, {Environment.NewLine}allego gli assets aggiornati del modulo {module} del cliente {CustomizedCode.CompanyCode}.{Environment.NewLine}{Environment.NewLine}Buon lavoro,{Environment.NewLine}PrileRen";
-                email.Attachments.Add(new Attachment(tmpUpdatedAssetsPath));
-                await mailSender.SendAsync(email);
-                email.Attachments.First().Dispose();
-            }
-            _updateProgress($"deleting files..", 0);
             try
             {
-                ZlpIOHelper.DeleteDirectory(tmpDataDirectory.FullName, true);
-                ZlpIOHelper.DeleteFile(tmpUpdatedAssetsPath);
+                var tmpDataDirectory = new DirectoryInfo(Path.Combine(Path.GetTempPath(), $"{CustomizedCode.CompanyCode}_{DateTime.Now.ToFileTime()}"));
+                tmpDataDirectory.Create();
+
+                _updateProgress("Cloning directories..", 0);
+
+                await Task.Run(() =>
+                {
+                    if (module == Module.Client)
+                    {
+                        var clientReportsPath = DynaAssetsManager.GetClientReportsPath();
+                        var clientTemplatesPath = DynaAssetsManager.GetClientTemplatesPath();
+                    
+                        _cloneDirectory(clientReportsPath, Path.Combine(tmpDataDirectory.FullName, $"{AssetType.Reports}"));
+                        _cloneDirectory(clientTemplatesPath, Path.Combine(tmpDataDirectory.FullName, $"{AssetType.Templates}"));
+                    }
+
+                    if (module == Module.WMS)
+                    {
+                        var wmsUtilitiesPath = DynaAssetsManager.GetWMSUtilitiesPath();
+                        _cloneDirectory(wmsUtilitiesPath, Path.Combine(tmpDataDirectory.FullName, $"{AssetType.WmsUtilities}"));
+                    }
+
+                    if (module == Module.Server)
+                    {
+                        var currentDirectory = AppDomain.CurrentDomain.BaseDirectory;
+                        if (ZlpIOHelper.DirectoryExists(Path.Combine(currentDirectory, $"DRCorr")))
+                        {
+                            _cloneDirectory(Path.Combine(currentDirectory, $"DRCorr"), Path.Combine(tmpDataDirectory.FullName, $"DRCorr"));
+                        }
+                        if (ZlpIOHelper.DirectoryExists(Path.Combine(currentDirectory, $"Import")))
+                        {
+                            _cloneDirectory(Path.Combine(currentDirectory, $"Import"), Path.Combine(tmpDataDirectory.FullName, $"Import"));
+                        }
+                        if (ZlpIOHelper.DirectoryExists(Path.Combine(currentDirectory, $"Export")))
+                        {
+                            _cloneDirectory(Path.Combine(currentDirectory, $"Export"), Path.Combine(tmpDataDirectory.FullName, $"Export"));
+                        }
+                    }
+                });
+
+                _updateProgress("zipping all..", 0);
+
+                var tmpUpdatedAssetsPath = ZlpPathHelper.Combine(Path.GetTempPath(), $"UpdatedAssets.zip");
+                if (ZlpIOHelper.FileExists(tmpUpdatedAssetsPath))
+                {
+                    ZlpIOHelper.DeleteFile(tmpUpdatedAssetsPath);
+                }
+
+                await Task.Run(() =>
+                {
+                    ZipFile.CreateFromDirectory(tmpDataDirectory.FullName, tmpUpdatedAssetsPath);
+                });
+            
+
+            
+                _updateProgress($"trying to send email..", 0);
+                if (ServiceMailHelper.TryGetServiceMailService(out var mailSender))
+                {
+                    var email = new Email();
+                    email.Recipients.Add($"support@vendor.example");
+                    email.Subject = $"{CustomizedCode.CompanyCode}: Aggiornati Assets {module}";
+                    email.Body = $"Ciao collega umano, {Environment.NewLine}allego gli assets aggiornati del modulo {module} del cliente {CustomizedCode.CompanyCode}.{Environment.NewLine}{Environment.NewLine}Buon lavoro,{Environment.NewLine}PrileRen";
+                    email.Attachments.Add(new Attachment(tmpUpdatedAssetsPath));
+                    try
+                    {
+                        await mailSender.SendAsync(email);
+                    }
+                    finally
+                    {
+                        email.Attachments.First().Dispose();
+                    }
+                }
+                _updateProgress($"deleting files..", 0);
+                try
+                {
+                    ZlpIOHelper.DeleteDirectory(tmpDataDirectory.FullName, true);
+                    ZlpIOHelper.DeleteFile(tmpUpdatedAssetsPath);
+                }
+                catch (Exception e)
+                {
+                }
+
+                _updateProgress("", 0);
+                IsDownloading = false;
             }
             catch (Exception e)
             {
+                _updateProgress(e.Message, 0);
+                IsDownloading = false;
             }
-
-            _updateProgress("", 0);
-            IsDownloading = false;
         }
 
         private void _cloneDirectory(string root, string dest)
         {
+            Directory.CreateDirectory(dest);
             foreach (var directory in Directory.GetDirectories(root))
             {
                 string dirName = Path.GetFileName(directory);
@@ -1113,6 +1128,10 @@ namespace PrileRen
                         _updateDatabaseProgress(e.Message ?? "", 0);
                         server.ConnectionContext.RollBackTransaction();
                     }
+                    finally
+                    {
+                        server.ConnectionContext.Disconnect();
+                    }
                 });
             }
 
@@ -1194,6 +1213,7 @@ namespace PrileRen
                     logFile.AppendLine();
                 }
             });
+            server.ConnectionContext.Disconnect();
             if (logFile.Length > 0 && retryCount <= 3)
             {
                 logFile = _tryRunViewsAndFunctions(connectionString, viewsAndFunctions, ++retryCount);
@@ -1385,6 +1405,7 @@ namespace PrileRen
             }
             catch (Exception e)
             {
+                _updateDatabaseProgress(e.Message, 0);
             }
         }
 
@@ -1445,8 +1466,8 @@ namespace PrileRen
                 }
 
 
-            var structureUpdatesFile = databaseContainerDirectory.GetFiles("StructureUpdates.sql").First();
-            if (structureUpdatesFile.Exists)
+            var structureUpdatesFile = databaseContainerDirectory.GetFiles("StructureUpdates.sql").FirstOrDefault();
+            if (structureUpdatesFile?.Exists == true)
                 yield return structureUpdatesFile;
 
             var constraints = databaseContainerDirectory.GetDirectories("Constraints").FirstOrDefault();

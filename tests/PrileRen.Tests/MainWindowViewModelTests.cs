@@ -52,6 +52,19 @@ namespace PrileRen.Tests
                 script);
         }
 
+        [Fact]
+        public void CloneDirectory_CopiesAFolderThatHoldsOnlyFiles()
+        {
+            var root = Path.Combine(_folder, "Reports");
+            Directory.CreateDirectory(root);
+            File.WriteAllText(Path.Combine(root, "report.rpt"), "report");
+            var destination = Path.Combine(_folder, "clone", "Reports");
+
+            _invoke("_cloneDirectory", root, destination);
+
+            Assert.Equal("report", File.ReadAllText(Path.Combine(destination, "report.rpt")));
+        }
+
         private string _invoke(string method, params object[] arguments) =>
             (string)typeof(MainWindowViewModel).GetMethod(method, BindingFlags.NonPublic | BindingFlags.Instance)
                 .Invoke(_viewModel, arguments);
