@@ -55,7 +55,7 @@ namespace PrileRen
 		//--------------------------------------------------------------------------------------------------
 		protected override async void OnStartup(StartupEventArgs e)
 		{
-			_splash.Closed += onSplashClosed;
+			_splash.Closed += _onSplashClosed;
 			_splash.Dispatcher.Invoke(() => _splash.Description.Text = "Starting PrileRen..");
 			_splash.Show();
 			await Task.Run(() =>
@@ -113,18 +113,18 @@ namespace PrileRen
 		}
 
 		//--------------------------------------------------------------------------------------------------
-		private void onSplashClosed(object sender, EventArgs e)
+		private void _onSplashClosed(object sender, EventArgs e)
 		{
-			_splash.Closed -= onSplashClosed;
+			_splash.Closed -= _onSplashClosed;
 			// Update checks begin only after the startup splash closes, first after 5000 ms and
 			// then at the same interval.
 			_startUpdatesMonitoring(5000);
 		}
 
 		//--------------------------------------------------------------------------------------------------
-		private void onSplashUpdateClosed(object sender, EventArgs e)
+		private void _onSplashUpdateClosed(object sender, EventArgs e)
 		{
-			_splash.Closed -= onSplashUpdateClosed;
+			_splash.Closed -= _onSplashUpdateClosed;
 		}
 
 		private void _startUpdatesMonitoring(int interval)
@@ -159,7 +159,7 @@ namespace PrileRen
 			// The previous splash has already closed, so a new one is created on the UI thread for
 			// the update progress.
 			Current.Dispatcher.Invoke(() => _splash = new Splash());
-			_splash.Closed += onSplashUpdateClosed;
+			_splash.Closed += _onSplashUpdateClosed;
 			_splash.Dispatcher.Invoke(() => _splash.Description.Text = "Uninstalling services..");
 			_splash.Dispatcher.Invoke(() => { _splash.Show(); });
 			// The install claim must succeed before the services are uninstalled, otherwise they

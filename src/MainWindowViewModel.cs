@@ -139,13 +139,13 @@ namespace PrileRen
             }
         }
 
-        private bool _canStartCronManager;
+        private bool _canStartDynaCrons;
         public bool CanStartDynaCrons
         {
-            get => _canStartCronManager;
+            get => _canStartDynaCrons;
             set
             {
-                _canStartCronManager = value;
+                _canStartDynaCrons = value;
                 Dispatcher.CurrentDispatcher.Invoke(() => NotifyPropertyChanged(nameof(CanStartDynaCrons)));
             }
         }
@@ -626,7 +626,7 @@ namespace PrileRen
 
                 _updateProgress("Connecting..", 0);
                 client.DownloadProgressChanged += (dSender, dE) => { _updateProgress($"Downloaded {dE.BytesReceived / 1000000}/{dE.TotalBytesToReceive / 1000000}Mb {dE.ProgressPercentage}%", dE.ProgressPercentage); };
-                client.DownloadFileCompleted += (dSender, De) => { _updateProgress($"Extracting..", 0); };
+                client.DownloadFileCompleted += (dSender, dE) => { _updateProgress($"Extracting..", 0); };
 
                 var tmpDataDirectory = new DirectoryInfo(Path.Combine(Path.GetTempPath(), $"{Process.GetCurrentProcess().ProcessName}{DateTime.Now.ToFileTime()}", "Data"));
                 tmpDataDirectory.Create();
@@ -869,7 +869,7 @@ namespace PrileRen
 
                 _updateProgress("Connecting..", 0);
                 client.DownloadProgressChanged += (dSender, dE) => { _updateProgress($"Downloaded {dE.BytesReceived / 1000000}/{dE.TotalBytesToReceive / 1000000}Mb {dE.ProgressPercentage}%", dE.ProgressPercentage); };
-                client.DownloadFileCompleted += (dSender, De) => { _updateProgress($"Extracting..", 0); };
+                client.DownloadFileCompleted += (dSender, dE) => { _updateProgress($"Extracting..", 0); };
 
                 var tmpDataDirectory = new DirectoryInfo(Path.Combine(Path.GetTempPath(), $"{Process.GetCurrentProcess().ProcessName}{DateTime.Now.ToFileTime()}", "Data"));
                 tmpDataDirectory.Create();
@@ -964,7 +964,7 @@ namespace PrileRen
 
                 _updateProgress("Connecting..", 0);
                 client.DownloadProgressChanged += (dSender, dE) => { _updateProgress($"Downloaded {dE.BytesReceived / 1000000}/{dE.TotalBytesToReceive / 1000000}Mb {dE.ProgressPercentage}%", dE.ProgressPercentage); };
-                client.DownloadFileCompleted += (dSender, De) => { _updateProgress($"Extracting..", 0); };
+                client.DownloadFileCompleted += (dSender, dE) => { _updateProgress($"Extracting..", 0); };
 
                 var tmpDataDirectory = new DirectoryInfo(Path.Combine(Path.GetTempPath(), $"{Process.GetCurrentProcess().ProcessName}{DateTime.Now.ToFileTime()}", "Data"));
                 tmpDataDirectory.Create();
@@ -1293,7 +1293,7 @@ namespace PrileRen
             try
             {
                 ProductActivator.HasActiveLicense(out var customerCode);
-                var customerAssetsDirectory = new ZlpDirectoryInfo(Path.Combine(ApplicationUpdatesStringsManager.DataDirectory));
+                var dataDirectory = new ZlpDirectoryInfo(Path.Combine(ApplicationUpdatesStringsManager.DataDirectory));
 
                 var url = ApplicationUpdatesStringsManager.DownloadSqlUpdates;
                 var client = new WebClient();
@@ -1302,7 +1302,7 @@ namespace PrileRen
 
                 _updateDatabaseProgress("Connecting..", 0);
                 client.DownloadProgressChanged += (dSender, dE) => { _updateDatabaseProgress($"Downloaded {dE.BytesReceived / 1000000}/{dE.TotalBytesToReceive / 1000000}Mb {dE.ProgressPercentage}%", dE.ProgressPercentage); };
-                client.DownloadFileCompleted += (dSender, De) => { _updateDatabaseProgress($"Extracting..", 0); };
+                client.DownloadFileCompleted += (dSender, dE) => { _updateDatabaseProgress($"Extracting..", 0); };
 
                 var tmpDataDirectory = new ZlpDirectoryInfo(Path.Combine(Path.GetTempPath(), $"{Process.GetCurrentProcess().ProcessName}{DateTime.Now.ToFileTime()}", "Data"));
                 tmpDataDirectory.Create();
@@ -1314,7 +1314,7 @@ namespace PrileRen
                     ZipFile.ExtractToDirectory(zipFile.FullName, tmpDataDirectory.FullName);
                     zipFile.Delete();
 
-                    var finalFolder = new ZlpDirectoryInfo(Path.Combine(customerAssetsDirectory.FullName, "SqlUpdates"));
+                    var finalFolder = new ZlpDirectoryInfo(Path.Combine(dataDirectory.FullName, "SqlUpdates"));
                     tmpDataDirectory.CopyAllTo(finalFolder);
                     tmpDataDirectory.Delete(true);
 
@@ -1336,7 +1336,7 @@ namespace PrileRen
             try
             {
                 ProductActivator.HasActiveLicense(out var customerCode);
-                var customerAssetsDirectory = new ZlpDirectoryInfo(Path.Combine(ApplicationUpdatesStringsManager.DataDirectory));
+                var dataDirectory = new ZlpDirectoryInfo(Path.Combine(ApplicationUpdatesStringsManager.DataDirectory));
 
                 var url = ApplicationUpdatesStringsManager.DownloadViewsAndFunctions;
                 var client = new WebClient();
@@ -1345,7 +1345,7 @@ namespace PrileRen
 
                 _updateDatabaseProgress("Connecting..", 0);
                 client.DownloadProgressChanged += (dSender, dE) => { _updateDatabaseProgress($"Downloaded {dE.BytesReceived / 1000000}/{dE.TotalBytesToReceive / 1000000}Mb {dE.ProgressPercentage}%", dE.ProgressPercentage); };
-                client.DownloadFileCompleted += (dSender, De) => { _updateDatabaseProgress($"Extracting..", 0); };
+                client.DownloadFileCompleted += (dSender, dE) => { _updateDatabaseProgress($"Extracting..", 0); };
 
                 var tmpDataDirectory = new ZlpDirectoryInfo(Path.Combine(Path.GetTempPath(), $"{Process.GetCurrentProcess().ProcessName}{DateTime.Now.ToFileTime()}", "Data"));
                 tmpDataDirectory.Create();
@@ -1357,7 +1357,7 @@ namespace PrileRen
                     ZipFile.ExtractToDirectory(zipFile.FullName, tmpDataDirectory.FullName);
                     zipFile.Delete();
 
-                    var finalFolder = new ZlpDirectoryInfo(Path.Combine(customerAssetsDirectory.FullName, "ViewsAndFunctions"));
+                    var finalFolder = new ZlpDirectoryInfo(Path.Combine(dataDirectory.FullName, "ViewsAndFunctions"));
                     tmpDataDirectory.CopyAllTo(finalFolder);
                     tmpDataDirectory.Delete(true);
 
@@ -1410,7 +1410,7 @@ namespace PrileRen
         }
 
         private static void _iterateSqlUpdatesVersionFolders(Version oldVersion, Version newVersion, string dataUpdatesFolder, string dbStructure, string dbType,
-            Action<Version, string> _sqlUpdatesVersionCallback)
+            Action<Version, string> sqlUpdatesVersionCallback)
         {
             foreach (var version in GetVersionsToApply(oldVersion, newVersion, dataUpdatesFolder))
             {
@@ -1423,7 +1423,7 @@ namespace PrileRen
                     sql.Append(reader.ReadToEnd() + "\n\n");
                 }
 
-                _sqlUpdatesVersionCallback.Invoke(version, sql.ToString());
+                sqlUpdatesVersionCallback.Invoke(version, sql.ToString());
             }
         }
 
