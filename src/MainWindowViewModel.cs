@@ -448,7 +448,7 @@ namespace PrileRen
 
         public Task CheckServicesStatus()
         {
-            return(Task.Run(() =>
+            return Task.Run(() =>
             {
                 #region DynaDrTransferIn
 
@@ -563,7 +563,7 @@ namespace PrileRen
                 }
 
                 #endregion
-            }));
+            });
             
         }
 
@@ -849,8 +849,8 @@ namespace PrileRen
                 IsDownloading = true;
 
                 ProductActivator.HasActiveLicense(out var customerCode);
-                var clientPath = $"Jalvovik{module.ToString()}";
-                var setupPath = $"{module.ToString()}Path".Replace(Module.Client.ToString(), string.Empty);
+                var clientPath = $"Jalvovik{module}";
+                var setupPath = $"{module}Path".Replace(Module.Client.ToString(), string.Empty);
                 string customerAssetsDirectoryPath;
                 if (module == Module.Server)
                 {
@@ -858,7 +858,7 @@ namespace PrileRen
                 }
                 else
                 {
-                    customerAssetsDirectoryPath = Path.Combine(ProductActivator.GetActiveLicenseData<string>($"Customer.Assets.{setupPath}"));
+                    customerAssetsDirectoryPath = ProductActivator.GetActiveLicenseData<string>($"Customer.Assets.{setupPath}");
                 }
                 var customerAssetsDirectory = new DirectoryInfo(customerAssetsDirectoryPath);
 
@@ -953,9 +953,9 @@ namespace PrileRen
                 IsDownloading = true;
 
                 ProductActivator.HasActiveLicense(out var customerCode);
-                var clientPath = $"Jalvovik{module.ToString()}";
-                var setupPath = $"{module.ToString()}Path".Replace(Module.Client.ToString(), string.Empty);
-                var customerAssetsDirectory = new DirectoryInfo(Path.Combine(ProductActivator.GetActiveLicenseData<string>($"Customer.Assets.{setupPath}")));
+                var clientPath = $"Jalvovik{module}";
+                var setupPath = $"{module}Path".Replace(Module.Client.ToString(), string.Empty);
+                var customerAssetsDirectory = new DirectoryInfo(ProductActivator.GetActiveLicenseData<string>($"Customer.Assets.{setupPath}"));
 
                 var url = ApplicationUpdatesStringsManager.GetCustomerSharedAssets(customerCode, clientPath);
                 var client = new WebClient();
@@ -1068,7 +1068,7 @@ namespace PrileRen
             }
             else if (ZlpIOHelper.FileExists(backupPath))
             {
-                System.Diagnostics.Process.Start(new ProcessStartInfo() {
+                Process.Start(new ProcessStartInfo() {
                     Arguments = ZlpPathHelper.GetDirectoryPathNameFromFilePath(backupPath),
                     FileName = "explorer.exe"
                 });
@@ -1293,7 +1293,7 @@ namespace PrileRen
             try
             {
                 ProductActivator.HasActiveLicense(out var customerCode);
-                var dataDirectory = new ZlpDirectoryInfo(Path.Combine(ApplicationUpdatesStringsManager.DataDirectory));
+                var dataDirectory = new ZlpDirectoryInfo(ApplicationUpdatesStringsManager.DataDirectory);
 
                 var url = ApplicationUpdatesStringsManager.DownloadSqlUpdates;
                 var client = new WebClient();
@@ -1309,7 +1309,7 @@ namespace PrileRen
                 var zipFile = new ZlpFileInfo(Path.Combine(tmpDataDirectory.FullName, $"SqlUpdates.zip"));
                 await client.DownloadFileTaskAsync(uri, zipFile.FullName);
 
-                var sqlUpdatesFolderPath = await Task<string>.Run(() =>
+                var sqlUpdatesFolderPath = await Task.Run(() =>
                 {
                     ZipFile.ExtractToDirectory(zipFile.FullName, tmpDataDirectory.FullName);
                     zipFile.Delete();
@@ -1336,7 +1336,7 @@ namespace PrileRen
             try
             {
                 ProductActivator.HasActiveLicense(out var customerCode);
-                var dataDirectory = new ZlpDirectoryInfo(Path.Combine(ApplicationUpdatesStringsManager.DataDirectory));
+                var dataDirectory = new ZlpDirectoryInfo(ApplicationUpdatesStringsManager.DataDirectory);
 
                 var url = ApplicationUpdatesStringsManager.DownloadViewsAndFunctions;
                 var client = new WebClient();
@@ -1352,7 +1352,7 @@ namespace PrileRen
                 var zipFile = new ZlpFileInfo(Path.Combine(tmpDataDirectory.FullName, $"ViewsAndFunctions.zip"));
                 await client.DownloadFileTaskAsync(uri, zipFile.FullName);
 
-                var viewsAndFunctionsFolderPath = await Task<string>.Run(() =>
+                var viewsAndFunctionsFolderPath = await Task.Run(() =>
                 {
                     ZipFile.ExtractToDirectory(zipFile.FullName, tmpDataDirectory.FullName);
                     zipFile.Delete();
@@ -1663,8 +1663,6 @@ namespace PrileRen
 
                 var content = new StringContent(jsonPayload, Encoding.UTF8, "application/json");
                 var response = await client.PostAsync(url, content);
-
-                var body = await response.Content.ReadAsStringAsync();
 
                 response.EnsureSuccessStatusCode();
             }
