@@ -680,7 +680,7 @@ namespace PrileRen
         private void _updateManifest()
         {
             var directory = _setupPath(Module.Client);
-            var newVersion = new DirectoryInfo(Directory.GetDirectories(Path.Combine(directory, "Application Files")).OrderByDescending(directory => new Version(string.Join(".", Path.GetFileName(directory).Split('_').Skip(1)))).First()).Name;
+            var newVersion = _newestVersionFolderName(directory);
             var cmdPart1 = $@"-Update ""{directory}\JalvovikClient.application"" -ProviderURL ""{directory}\JalvovikClient.application""";
             var cmdPart2 = $@"-Update ""{directory}\JalvovikClient.application"" -AppManifest ""{directory}\Application Files\{newVersion}\JalvovikClient.exe.manifest""";
             var cmdPart3 = $@"-sign ""{directory}\JalvovikClient.application"" -CertFile ""{directory}\JalvovikPFX.pfx""";
@@ -691,7 +691,7 @@ namespace PrileRen
         private void _updateWMSManifest()
         {
             var directory = _setupPath(Module.WMS);
-            var newVersion = new DirectoryInfo(Directory.GetDirectories(Path.Combine(directory, "Application Files")).OrderByDescending(directory => new Version(string.Join(".", Path.GetFileName(directory).Split('_').Skip(1)))).First()).Name;
+            var newVersion = _newestVersionFolderName(directory);
             var cmdPart1 = $@"-Update ""{directory}\Jalvovik.WMS.application"" -ProviderURL ""{directory}\Jalvovik.WMS.application""";
             var cmdPart2 = $@"-Update ""{directory}\Jalvovik.WMS.application"" -AppManifest ""{directory}\Application Files\{newVersion}\Jalvovik.WMS.exe.manifest""";
             var cmdPart3 = $@"-sign ""{directory}\Jalvovik.WMS.application"" -CertFile ""{directory}\JalvovikPFX.pfx""";
@@ -702,7 +702,7 @@ namespace PrileRen
         private void _updateMTManifest()
         {
             var directory = _setupPath(Module.MT);
-            var newVersion = new DirectoryInfo(Directory.GetDirectories(Path.Combine(directory, "Application Files")).OrderByDescending(directory => new Version(string.Join(".", Path.GetFileName(directory).Split('_').Skip(1)))).First()).Name;
+            var newVersion = _newestVersionFolderName(directory);
             var cmdPart1 = $@"-Update ""{directory}\Jalvovik.MT.application"" -ProviderURL ""{directory}\Jalvovik.MT.application""";
             var cmdPart2 = $@"-Update ""{directory}\Jalvovik.MT.application"" -AppManifest ""{directory}\Application Files\{newVersion}\Jalvovik.MT.exe.manifest""";
             var cmdPart3 = $@"-sign ""{directory}\Jalvovik.MT.application"" -CertFile ""{directory}\JalvovikPFX.pfx""";
@@ -710,6 +710,13 @@ namespace PrileRen
             _runMage(cmdPart2);
             _runMage(cmdPart3);
         }
+
+        // The version folders are named "{application}_1_0_0_10": they are ordered by that version, not as text.
+        private static string _newestVersionFolderName(string directory) =>
+            Directory.GetDirectories(Path.Combine(directory, "Application Files"))
+                .Select(Path.GetFileName)
+                .OrderByDescending(name => new Version(string.Join(".", name.Split('_').Skip(1))))
+                .First();
 
         private static void _runMage(string arguments)
         {
